@@ -59,12 +59,12 @@ namespace NordaVio
 				return;
 
 			bool programNotAvailable = false;
-		    // A failed request disconnects, but the code still goes on to show the requested
-		    // program below, because programNotAvailable stays false.
+		    // A failed request disconnects, and the requested program is not shown.
 		    if (!AskBoxToSelectProgram(program, ref programNotAvailable))
 			{
 				activity.RequestShowStatus(BoxManagerStatus.BoxProgramSelectionFailed);
 				connector.Disconnect();
+				return;
 			}
 
 		    if (programNotAvailable)

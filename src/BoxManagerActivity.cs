@@ -497,11 +497,11 @@ namespace NordaVio
 		}
 		
 		/// <summary>
-		/// A failed program selection leaves the connection alone, so the disconnected state is not
-		/// shown.
+		/// A failed program selection drops the connection, so the disconnected state is shown too.
 		/// </summary>
 		public void ShowBoxProgramSelectionFailedState ()
 		{
+			ShowDisconnectedState ();
 			ShowToast (Resource.String.box_program_selection_failed);
 		}
 		
