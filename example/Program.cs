@@ -1,7 +1,6 @@
 // The example: plays the phone and its user. It sets the stand-in radio and box from its command
 // line (key=value), launches the app's main activity, then takes one typed action a line.
 using System;
-using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Threading;
@@ -60,9 +59,8 @@ while ((line = Console.ReadLine ()) != null && Phone.Front != null) {
 		case "quit": Phone.Quit (); return;
 		default: Console.WriteLine ("unknown action: " + line); break;
 		}
-	} catch (Exception e) when (e is KeyNotFoundException || e is IndexOutOfRangeException || e is FormatException
-		|| e is Android.Content.Res.Resources.NotFoundException || e is NullReferenceException) {
-		Console.WriteLine ("cannot do that: " + e.Message);
+	} catch (Exception e) {
+		Console.WriteLine ("cannot do that: " + e.GetType ().Name + ": " + e.Message);
 	}
 }
 Phone.Quit ();

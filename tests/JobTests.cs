@@ -174,8 +174,9 @@ namespace NordaVio.Tests
 			Box.On = true;
 			WaitForConnected (0);
 
+			int lost = ToastCount (Resource.String.connection_lost);
 			Box.On = false;
-			WaitForToast (Resource.String.connection_lost);
+			WaitForToast (Resource.String.connection_lost, lost + 1);
 			Box.On = true;
 			WaitForConnected (0);
 		}
