@@ -56,6 +56,5 @@ namespace Java.Util
 		public static UUID FromString (string name) => new UUID (System.Guid.Parse (name).ToString ());
 		public override bool Equals (object o) => o is UUID other && other.value == value;
 		public override int GetHashCode () => value.GetHashCode ();
-		public override string ToString () => value;
 	}
 }

@@ -22,9 +22,7 @@ namespace Android.Views
 
 	public class KeyEvent
 	{
-		public KeyEvent (KeyEventActions action, Keycode code) { Action = action; KeyCode = code; }
-		public KeyEventActions Action { get; }
-		public Keycode KeyCode { get; }
+		public KeyEvent (KeyEventActions action, Keycode code) { }
 	}
 
 	public class MotionEvent
