@@ -138,12 +138,7 @@ namespace NordaVio.Tests
 		[Fact]
 		public void AProgramThatAnOldBoxLacksFailsAndDisconnectsUntilTheNextTap ()
 		{
-			Box.SelectedProgram = 2;
-			Box.MissingPrograms.Add (6);
-			Phone.Launch ();
-			WaitForConnected (2);
-
-			Phone.Tap (Resource.Id.p6);
+			TapAProgramTheBoxLacks ("OldBox");
 			WaitForToast (Resource.String.box_program_selection_failed);
 			WaitFor (() => Status == Text (Resource.String.title_status_not_connected) && RedLight && CheckedPrograms.Length == 0);
 
@@ -154,15 +149,20 @@ namespace NordaVio.Tests
 		[Fact]
 		public void AProgramThatANewBoxLacksIsNotAvailable ()
 		{
-			Box.Firmware = "NewBox";
+			TapAProgramTheBoxLacks ("NewBox");
+			WaitForToast (Resource.String.program_not_available);
+			WaitForConnected (2);
+		}
+
+		/// <summary>Connects to a box with program 2 selected and taps p6, which it lacks.</summary>
+		void TapAProgramTheBoxLacks (string firmware)
+		{
+			Box.Firmware = firmware;
 			Box.SelectedProgram = 2;
 			Box.MissingPrograms.Add (6);
 			Phone.Launch ();
 			WaitForConnected (2);
-
 			Phone.Tap (Resource.Id.p6);
-			WaitForToast (Resource.String.program_not_available);
-			WaitForConnected (2);
 		}
 
 		[Fact]
