@@ -270,8 +270,8 @@ namespace NordaVio
 
         public void DataReceived(byte[] dataReceived)
         {
-            // Only the latest reply is kept; a reply arriving after its request timed out leaves
-            // receiveQueue set, and the next request then returns that stale reply at once.
+            // Only the latest reply is kept; SendAndReceive resets receiveQueue before each request,
+            // so a reply that came in after its request timed out is not returned at once by the next.
             this.dataReceived = dataReceived;
 
             receiveQueue.Set();
@@ -284,11 +284,11 @@ namespace NordaVio
 
 	    public byte[] SendAndReceive(byte[] messageToSend, int responseTimeout, int expectedNumberOfCharacters, bool disconnectIfFailed)
 	    {
+		    if (state != BluetoothConnectorState.Connected)
+			    return null;
+
 		    try
 		    {
-			    if (state != BluetoothConnectorState.Connected)
-				    return null;
-
 			    sendQueue.WaitOne();
 
 			    try
@@ -297,6 +297,7 @@ namespace NordaVio
 				    // ends: a byte count, or -1 to read up to a newline.
 				    ExpectedNumberOfCharacters = expectedNumberOfCharacters;
 				    DisconnectIfFailed = disconnectIfFailed;
+				    receiveQueue.Reset();
 				    connectionOutputStream.Write(messageToSend, 0, messageToSend.Length);
 			    }
 			    catch (Java.IO.IOException exception)
@@ -335,7 +336,9 @@ namespace NordaVio
 	    {
 		    try
 		    {
-			    socket.Close();
+			    // There is no socket yet while the first connection is still being made.
+			    if (socket != null)
+				    socket.Close();
 		    }
 		    catch (Java.IO.IOException exception)
 		    {

@@ -28,6 +28,7 @@ namespace NordaVio
 
 	    int getStatusFailedCounter = 0;
         bool keepAskingForStatus = false;
+        bool askingForStatus = false;
 
 		public BoxManager(string boxName, IBoxManagerActivity activity)
 		{
@@ -281,8 +282,13 @@ namespace NordaVio
 
 	    void StartPollingTimer()
 	    {
-	        keepAskingForStatus = true;
-	        AskForStatus();
+	        lock (this)
+	        {
+	            keepAskingForStatus = true;
+	            // A request still on its way keeps its loop going, so no second loop is started.
+	            if (!askingForStatus)
+	                AskForStatus();
+	        }
 	    }
 
 	    void StopPollingTimer()
@@ -297,7 +303,8 @@ namespace NordaVio
 
 		/// <summary>
 		/// Each call starts one thread that makes a single request. A failed read retries at once,
-		/// and a successful one relies on the activity calling back through VoltagePercentShowed or
+		/// until more than MaxAskStatusFailures fail in a row and the box is taken as lost, and a
+		/// successful one relies on the activity calling back through VoltagePercentShowed or
 		/// BoostShowed to ask again, so there is no fixed rate. StopPollingTimer ends the cycle by
 		/// clearing the flag.
 		/// </summary>
@@ -307,6 +314,7 @@ namespace NordaVio
 			// serialized by the connector's send queue.
 			lock (this)
 			{
+                askingForStatus = keepAskingForStatus;
                 if (!keepAskingForStatus)
                     return;
 
@@ -316,6 +324,7 @@ namespace NordaVio
 			                   float secondChannelValue;
 			                   if (AskBoxVoltageDifference(out voltageDifference, out secondChannelValue))
 			                   {
+			                       getStatusFailedCounter = 0;
 			                       activity.RequestShowVoltagePercent(CalculateVoltagePercent(voltageDifference));
 			                       // With two channels, the next poll is triggered by BoostShowed
 			                       // rather than VoltagePercentShowed, so exactly one of the two
@@ -328,6 +337,13 @@ namespace NordaVio
 			                   }
 			                   else
 			                   {
+			                       // A box that fails more than MaxAskStatusFailures readings in a row
+			                       // is lost: polling stops, so the call below ends the loop.
+			                       if (++getStatusFailedCounter > MaxAskStatusFailures)
+			                       {
+			                           HandleConnectorConnectionLost();
+			                           connector.Disconnect();
+			                       }
 			                       AskForStatus();
 			                   }
 			               }).Start();

@@ -46,9 +46,11 @@ namespace NordaVio
 					while (true)
 					{
 						// Reads until the expected byte count is reached, a newline ends the text,
-						// or the 1024-byte buffer is full. If Read returns 0, bytes - 1 can be -1,
-						// which throws and is counted as an error.
+						// or the 1024-byte buffer is full. A Read that returns 0, at the end of the
+						// stream, throws and is counted as an error.
 						int newBytes = inputStream.Read(buffer, bytes, buffer.Length - bytes);
+						if (newBytes == 0)
+							throw new EndOfStreamException();
 						bytes = bytes + newBytes;
 
 						if (connector.ExpectedNumberOfCharacters != -1)
@@ -73,13 +75,14 @@ namespace NordaVio
 					byte[] temp = new byte[bytes];
 					Array.Copy(buffer, temp, bytes);
 					connector.DataReceived(temp);
+					consecutiveErrors = 0;
 				}
 				catch
 				{
 					consecutiveErrors++;
                     // The loop stops after more than MaxAskStatusFailures consecutive errors, or
                     // on the first error if the current request asked to disconnect on failure;
-                    // the count is never reset after a success.
+                    // each reply received starts the count again.
                     if (consecutiveErrors > BoxManager.MaxAskStatusFailures || connector.DisconnectIfFailed)
                         return;
 				}

@@ -54,6 +54,13 @@ namespace NordaVio
             // connects.
             connector.CancelDiscovery();
 
+            // No socket could be made for the device, so the attempt fails as a failed connect does.
+            if (socket == null)
+            {
+                connector.ConnectionWithDeviceFailed();
+                return;
+            }
+
             try
             {
                 socket.Connect();
@@ -85,7 +92,8 @@ namespace NordaVio
         {
             try
             {
-                socket.Close();
+                if (socket != null)
+                    socket.Close();
             }
             catch (IOException exception)
             {

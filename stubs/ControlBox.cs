@@ -30,6 +30,10 @@ namespace Stubs
 		public float SecondChannelValue { get; set; }
 		public int InputVoltage { get; set; } = 0x200;
 		public int OutputVoltage { get; set; } = 0x66;
+		/// <summary>Noise on the line: every reply comes out as question marks.</summary>
+		public bool Garbled { get; set; }
+		/// <summary>How often the box has been asked 'V'.</summary>
+		public int VoltageRequests { get; private set; }
 
 		/// <summary>Switched on and in range; switching it off drops its link.</summary>
 		public bool On {
@@ -70,6 +74,7 @@ namespace Stubs
 					byte[] reply;
 					while (request.Count > 0 && (reply = Answer (request)) != null) {
 						Thread.Sleep (ReplyMilliseconds);
+						if (Garbled) reply = Enumerable.Repeat ((byte)'?', reply.Length).ToArray ();
 						link.ToPhone.Write (reply, 0, reply.Length);
 					}
 				}
@@ -84,6 +89,7 @@ namespace Stubs
 		{
 			if (request [0] == 'V') {
 				request.RemoveAt (0);
+				VoltageRequests++;
 				if (!NewBox) return Encoding.ASCII.GetBytes (VoltageDifference.ToString ("X2"));
 				var difference = new[] { (byte)VoltageDifference };
 				return Boosters ? difference.Concat (BitConverter.GetBytes (SecondChannelValue)).ToArray () : difference;

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using Android.App;
 using Android.Bluetooth;
 using Android.Content;
@@ -15,6 +16,9 @@ namespace NordaVio.Tests
 	/// <summary>One test for each job of the app, then the rules and error paths they rest on.</summary>
 	public class JobTests : PhoneTest
 	{
+		static IBluetoothConnector Connector => ((BoxManager)typeof (BoxManagerActivity)
+			.GetField ("boxManager", BindingFlags.NonPublic | BindingFlags.Instance).GetValue (Phone.Front)).Connector;
+
 		static (string, string) Calibration => (View<EditText> (Resource.Id.boostCalibrationValueA).Text,
 			View<EditText> (Resource.Id.boostCalibrationValueB).Text);
 
@@ -109,6 +113,16 @@ namespace NordaVio.Tests
 		}
 
 		[Fact]
+		public void ABoxWhoseReadingsCannotBeReadIsReportedLost ()
+		{
+			Phone.Launch ();
+			WaitForConnected (0);
+			Box.Garbled = true;
+			WaitForToast (Resource.String.connection_lost);
+			WaitForNotConnected ();
+		}
+
+		[Fact]
 		public void ShowsTheBoostOfANewBoxWithBoostersWithTheSavedCalibration ()
 		{
 			var saved = new Configuration { DataRepository = new AndroidDataRepository {
@@ -133,6 +147,11 @@ namespace NordaVio.Tests
 			Phone.Tap (Resource.Id.p5);
 			WaitForConnected (5);
 			Assert.Equal (5, Box.SelectedProgram);
+
+			// Polling goes on as one loop: while the screen is busy, the box is asked once.
+			int AskedOnceTheScreenIsFree () => Phone.Run (() => { Thread.Sleep (500); return Box.VoltageRequests; });
+			int asked = AskedOnceTheScreenIsFree ();
+			Assert.Equal (1, AskedOnceTheScreenIsFree () - asked);
 		}
 
 		[Fact]
@@ -190,6 +209,16 @@ namespace NordaVio.Tests
 			WaitForNotConnected ();
 			Phone.Foreground ();
 			WaitForConnected (0);
+		}
+
+		[Fact]
+		public void LeavingWhileTheFirstConnectionIsMadeDisconnects ()
+		{
+			Box.On = false;
+			Phone.Launch ();
+			WaitFor (() => Connector.State == BluetoothConnectorState.Connecting);
+			Phone.Background ();
+			WaitForNotConnected ();
 		}
 
 		[Fact]
@@ -252,9 +281,7 @@ namespace NordaVio.Tests
 		{
 			BluetoothAdapter.DefaultAdapter = null;
 			Phone.Launch ();
-			var boxManager = (BoxManager)typeof (BoxManagerActivity)
-				.GetField ("boxManager", BindingFlags.NonPublic | BindingFlags.Instance).GetValue (Phone.Front);
-			((BluetoothConnector)boxManager.Connector).FireErrorOccurred ("The box reported an error");
+			((BluetoothConnector)Connector).FireErrorOccurred ("The box reported an error");
 			WaitFor (() => Phone.Toasts.Contains ("The box reported an error"));
 		}
 	}
