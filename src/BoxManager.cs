@@ -208,10 +208,9 @@ namespace NordaVio
 	    			{
 						newBox = false;
 
-                        var h = blocks[9];
                         // The tenth token is parsed as hex, so "01" gives 1, which is the only
                         // value IsCorrectHardTopology accepts.
-                        hardTopology = int.Parse(h, System.Globalization.NumberStyles.HexNumber);
+                        hardTopology = int.Parse(blocks[9], System.Globalization.NumberStyles.HexNumber);
                     }
                     return true;
 	    		}
@@ -235,7 +234,7 @@ namespace NordaVio
 	            StopPollingTimer();
 		        programNotAvailable = false;
 
-		        byte[] messageToSend = { (byte)':', (byte)'P', (byte)'S', (byte)0 };
+		        byte[] messageToSend = { (byte)':', (byte)'P', (byte)'S', 0 };
 	            // Only the first character of the program number is sent, so program 12 goes out
 	            // as '1'; programs from 0 to 9 fit in one character.
 	            messageToSend[3] = (byte)(program.ToString().ToCharArray()[0]);
@@ -420,25 +419,20 @@ namespace NordaVio
 				    // keep their defaults.
 				    if (newBox)
 				    {
-				        string slp = blocks[1];
-				        selectedProgram = int.Parse(slp, System.Globalization.NumberStyles.HexNumber);
+				        selectedProgram = int.Parse(blocks[1], System.Globalization.NumberStyles.HexNumber);
 				        return true;
 				    }
 
-				    var ps2 = blocks[1];
-				    programSource = int.Parse(ps2, System.Globalization.NumberStyles.HexNumber);
+				    programSource = int.Parse(blocks[1], System.Globalization.NumberStyles.HexNumber);
 
-				    var sp2 = blocks[2];
-				    selectedProgram = int.Parse(sp2, System.Globalization.NumberStyles.HexNumber);
+				    selectedProgram = int.Parse(blocks[2], System.Globalization.NumberStyles.HexNumber);
 
-				    var vi2 = blocks[3];
 				    // Skips the first two characters of the token and reads the next three as hex
 				    // for input, then two for output below; shorter tokens throw and the method
 				    // returns false.
-				    inputVoltage = int.Parse(vi2.Substring(2, 3), System.Globalization.NumberStyles.HexNumber);
+				    inputVoltage = int.Parse(blocks[3].Substring(2, 3), System.Globalization.NumberStyles.HexNumber);
 
-				    var vo2 = blocks[4];
-				    outputVoltage = int.Parse(vo2.Substring(2, 2), System.Globalization.NumberStyles.HexNumber);
+				    outputVoltage = int.Parse(blocks[4].Substring(2, 2), System.Globalization.NumberStyles.HexNumber);
 				    return true;
 				}
 			}
@@ -497,7 +491,7 @@ namespace NordaVio
 		        	{
 		        		return false;
 		        	}
-					voltageDifference = (int)response[0];
+					voltageDifference = response[0];
 		        	try
 		        	{
 		        		secondChannelValue = BitConverter.ToSingle(response, 1);
@@ -518,7 +512,7 @@ namespace NordaVio
 			        {
 				        return false;
 			        }
-					voltageDifference = (int)response[0];
+					voltageDifference = response[0];
 					return true;
 		        }
 	        }
