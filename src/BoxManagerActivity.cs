@@ -508,9 +508,8 @@ namespace NordaVio
 		public void RequestEnableBluetooth ()
 		{
 			Intent intent = new Intent (BluetoothAdapter.ActionRequestEnable);
-			// Request code 0 is checked in OnActivityResult against
-			// BoxManagerStatus.EnableBluetooth.
-			StartActivityForResult (intent, 0);
+			// The request code is checked in OnActivityResult.
+			StartActivityForResult (intent, (int)BoxManagerStatus.EnableBluetooth);
 		}
 		
 		BluetoothAdapter bluetoothAdapter;
